@@ -501,7 +501,7 @@ namespace SyncClientService
                     {
                         foreach (var parameter in (FbParameterCollection) uploadQueries.Last().Parameters)
                         {
-                            selectLastChange.Parameters.Add(parameter);
+                            selectLastChange.Parameters.Add(((ICloneable) parameter).Clone());
                         }
 
                         using (var modifiedDr = selectLastChange.ExecuteReader())
