@@ -30,11 +30,13 @@ namespace SyncServer
             _data.ReadXml(_dataFile);
         }
 
-        private static string CheckUser(string user, string password)
+        private string Check(string user, string password, string table = null)
         {
-            return user == ConfigurationManager.AppSettings["User"] && password == ConfigurationManager.AppSettings["Password"]
-                ? null
-                : $"User {user} is not known or the password is wrong";
+            if (user != ConfigurationManager.AppSettings["User"] || password != ConfigurationManager.AppSettings["Password"])
+            {
+                return $"User {user} is not known or the password is wrong";
+            }
+            return table == null || TableMap().Any(t => t.ServerTableName == table) ? null : $"Table {table} is not known";
         }
 
         private List<Table> TableMap()
@@ -73,7 +75,7 @@ namespace SyncServer
 
         public InitialConfig GetInitialConfig(string user, string password)
         {
-            var error = CheckUser(user, password);
+            var error = Check(user, password);
             if (error != null)
             {
                 return new InitialConfig { Error = error };
@@ -92,14 +94,13 @@ namespace SyncServer
 
         public FullConfig GetFullConfig(string user, string password)
         {
-            var error = CheckUser(user, password);
+            var error = Check(user, password);
             return error != null ? new FullConfig { Error = error } : new FullConfig { Tables = TableMap() };
         }
 
         public ReadResponse ReadData(ReadRequest value)
         {
-            var error = CheckUser(value.User, value.Password)
-                ?? (TableMap().Any(t => t.ServerTableName == value.TableName) ? null : $"Table {value.TableName} is not known");
+            var error = Check(value.User, value.Password, value.TableName);
             if (error != null)
             {
                 return new ReadResponse { Error = error };
@@ -123,8 +124,7 @@ namespace SyncServer
 
         public WriteResponse WriteData(WriteRequest value)
         {
-            var error = CheckUser(value.User, value.Password)
-                ?? (TableMap().Any(t => t.ServerTableName == value.TableName) ? null : $"Table {value.TableName} is not known");
+            var error = Check(value.User, value.Password, value.TableName);
             if (error != null)
             {
                 return new WriteResponse { Error = error };
@@ -163,7 +163,7 @@ namespace SyncServer
 
         public string UpdateSyncTimes(DateTime? remoteSyncTime, DateTime? localSyncTime, string user, string password)
         {
-            var error = CheckUser(user, password);
+            var error = Check(user, password);
             if (error != null)
             {
                 return error;
