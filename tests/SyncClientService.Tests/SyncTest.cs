@@ -98,11 +98,11 @@ namespace SyncClientService.Tests
         protected Table Map(string table) => Get<List<Table>>(Client, "_config").Single(t => t.ServerTableName == table);
 
         // One cycle of MainThread, without its pauses.
-        protected void Cycle(ISyncService server = null)
+        protected void Cycle()
         {
-            Call(Client, "ConfigDownload", server ?? Server);
-            Sync(server, Get<List<Table>>(Client, "_config").ToArray());
-            Call(Client, "UpdateSyncTimes", server ?? Server);
+            Call(Client, "ConfigDownload", Server);
+            Sync(null, Get<List<Table>>(Client, "_config").ToArray());
+            Call(Client, "UpdateSyncTimes", Server);
         }
 
         protected void Sync(ISyncService server, params Table[] tables)
