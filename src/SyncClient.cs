@@ -73,7 +73,14 @@ namespace SyncClientService
                     _logger.Error(e);
                 }
                 
-                client.Close();
+                if (client.State == CommunicationState.Faulted)
+                {
+                    client.Abort();
+                }
+                else
+                {
+                    client.Close();
+                }
                 
                 var timer = 0;
                 while (_runThread && timer < _sleepTimeout)
@@ -302,8 +309,9 @@ namespace SyncClientService
 
                                 using (var serverFkDataReader = serverFkCmd.ExecuteReader())
                                 {
-                                    serverFkDataReader.Read();
-                                    value = serverFkDataReader[serverFkDataReader.GetOrdinal(column.ClientFkTableId)].ToString();
+                                    value = serverFkDataReader.Read()
+                                        ? serverFkDataReader[serverFkDataReader.GetOrdinal(column.ClientFkTableId)].ToString()
+                                        : null;
                                 }
                             }
                         }
@@ -332,6 +340,7 @@ namespace SyncClientService
                     {
                         cmd.Transaction = trans;
                         cmd.ExecuteNonQuery();
+                        cmd.Dispose();
                     }
 
                     try
@@ -490,6 +499,7 @@ namespace SyncClientService
                         _logger.Trace($"Record {string.Join(", ", table.ClientSourceTableIds.Select(u => dbDataReader[dbDataReader.GetOrdinal(u)]))} in local table {table.ClientTableName} prepared for upload to remote table {table.ServerTableName}");
                     }
                 }
+                uploadCmd.Dispose();
 
                 if (rows.Count == maxRows)
                 {
@@ -586,6 +596,7 @@ namespace SyncClientService
                         cmd.Parameters.Add(new FbParameter(extIdReturnDestinatonColumn, result.References[uploadQueries.IndexOf(cmd)]));
                         cmd.Transaction = trans;
                         cmd.ExecuteNonQuery();
+                        cmd.Dispose();
                     }
 
                     try
