@@ -207,7 +207,7 @@ namespace SyncClientService
 
                             try
                             {
-                                var test = dbDataReader[0];
+                                _ = dbDataReader[0];
                             }
                             catch (InvalidOperationException)
                             {
@@ -217,10 +217,9 @@ namespace SyncClientService
                             if (recordExists)
                             {
                                 foreach (
-                                    var columnLocalName in
+                                    var name in
                                         localColumnList.Where(n => localColumnList.IndexOf(n) != indexCol))
                                 {
-                                    var name = columnLocalName;
                                     var index = localColumnList.IndexOf(name);
                                     var record = dbDataReader[dbDataReader.GetOrdinal(name)];
 
@@ -284,9 +283,8 @@ namespace SyncClientService
                         queryCmd.CommandText = insertQuery;
                     }
 
-                    foreach (var columnLocalName in localColumnList)
+                    foreach (var name in localColumnList)
                     {
-                        var name = columnLocalName;
                         var index = localColumnList.IndexOf(name);
 
                         object value;
