@@ -197,7 +197,7 @@ namespace SyncClientService
                         CommandText = selectQuery
                     })
                     {
-                        _logger.Trace(row[localColumnList.IndexOf(table.ClientTableExtIdColumn)]);
+                        _logger.Trace(row[indexCol]);
 
                         selectCmd.Parameters.Add(new FbParameter(table.ClientTableExtIdColumn, row[indexCol]));
                        
@@ -316,15 +316,15 @@ namespace SyncClientService
                         else
                         {
                             value = !binaryColumns[index] 
-                                ? row[localColumnList.IndexOf(name)]
-                                : Culture.StringToByteArray(row[localColumnList.IndexOf(name)]);
+                                ? row[index]
+                                : Culture.StringToByteArray(row[index]);
                         }
                         queryCmd.Parameters.Add(value == null 
                             ? new FbParameter(name, DBNull.Value) 
                             : new FbParameter(name, value));
                     }
                     query.Add(queryCmd);
-                    _logger.Trace($"Record {row[localColumnList.IndexOf(table.ClientTableExtIdColumn)]} updated in table {table.ClientTableName}");
+                    _logger.Trace($"Record {row[indexCol]} updated in table {table.ClientTableName}");
                 }
 
                 using (var trans = conn.BeginTransaction())
@@ -507,7 +507,7 @@ namespace SyncClientService
                         CommandText = $"SELECT Modified FROM {table.ClientTableName} WHERE {string.Join(" and ", table.ClientSourceTableIds.Select(c => $"{c} = @{c}"))}"
                     })
                     {
-                        foreach (var parameter in (FbParameterCollection) uploadQueries.Last().Parameters)
+                        foreach (var parameter in uploadQueries.Last().Parameters)
                         {
                             selectLastChange.Parameters.Add(((ICloneable) parameter).Clone());
                         }
