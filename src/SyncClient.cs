@@ -184,7 +184,7 @@ namespace SyncClientService
                     $"INSERT INTO {table.ClientTableName} ({string.Join(", ", localColumnList)}) " +
                     $"VALUES ({string.Join(", ", table.Columns.Select(c => "@" + c.ClientName))})";
 
-                var query = new List<FbCommand>();
+                var queries = new List<FbCommand>();
 
                 foreach (var row in response.Data)
                 {
@@ -323,7 +323,7 @@ namespace SyncClientService
                             ? new FbParameter(name, DBNull.Value) 
                             : new FbParameter(name, value));
                     }
-                    query.Add(queryCmd);
+                    queries.Add(queryCmd);
                     _logger.Trace($"Record {row[indexCol]} updated in table {table.ClientTableName}");
                 }
 
@@ -334,7 +334,7 @@ namespace SyncClientService
                         ctxCmd.ExecuteNonQuery();
                     }
 
-                    foreach (var cmd in query)
+                    foreach (var cmd in queries)
                     {
                         cmd.Transaction = trans;
                         cmd.ExecuteNonQuery();
@@ -383,12 +383,12 @@ namespace SyncClientService
             var localColumnExtended = string.Join(", ", localColumnList.Distinct());
 
             var extIdReturnTableName = table.ClientExtIdReturnTableName ?? table.ClientTableName;
-            var extIdReturnDestinatonColumn = table.ClientExtIdReturnDestinationColumn ?? table.ClientTableExtIdColumn;
+            var extIdReturnDestinationColumn = table.ClientExtIdReturnDestinationColumn ?? table.ClientTableExtIdColumn;
             var idList = table.ClientExtIdReturnTableIds ?? table.ClientSourceTableIds;
 
             var updateReferenceQuery =
                 $"UPDATE {extIdReturnTableName} " +
-                $"SET {extIdReturnDestinatonColumn} = @{extIdReturnDestinatonColumn} " +
+                $"SET {extIdReturnDestinationColumn} = @{extIdReturnDestinationColumn} " +
                 $"WHERE {string.Join(" and ", idList.Select(c => $"{c} = @{c}"))}";
 
             var maxRows = table.MaxSyncRows ?? int.Parse(ConfigurationManager.AppSettings["DefaultMaxDataRows"]);
@@ -541,15 +541,15 @@ namespace SyncClientService
                 };
 
                 var doUploadAgain = true;
-                var test = 1;
+                var attempt = 1;
                 var result = new WriteResponse();
                 var tryForTimes = int.Parse(ConfigurationManager.AppSettings["WebServiceTimeoutTryTimes"]);
                 var tryAgainAfter = int.Parse(ConfigurationManager.AppSettings["WebServiceTimeoutTryAgainAfter"]);
 
-                while (doUploadAgain && tryForTimes * test < Math.Pow(tryForTimes, 2) + 1)
+                while (doUploadAgain && tryForTimes * attempt < Math.Pow(tryForTimes, 2) + 1)
                 {
                     doUploadAgain = false;
-                    test++;
+                    attempt++;
 
                     try
                     {
@@ -557,7 +557,7 @@ namespace SyncClientService
                     }
                     catch (Exception e)
                     {
-                        if ((e is System.TimeoutException || e is CommunicationException) && tryForTimes * test < Math.Pow(tryForTimes, 2) + 1)
+                        if ((e is System.TimeoutException || e is CommunicationException) && tryForTimes * attempt < Math.Pow(tryForTimes, 2) + 1)
                         {
                             doUploadAgain = true;
                             _logger.Warn($"Communication with WebService Error: {e.GetType().Name}. Retrying after {tryAgainAfter} ms");
@@ -591,7 +591,7 @@ namespace SyncClientService
 
                     foreach (var cmd in uploadQueries)
                     {
-                        cmd.Parameters.Add(new FbParameter(extIdReturnDestinatonColumn, result.References[uploadQueries.IndexOf(cmd)]));
+                        cmd.Parameters.Add(new FbParameter(extIdReturnDestinationColumn, result.References[uploadQueries.IndexOf(cmd)]));
                         cmd.Transaction = trans;
                         cmd.ExecuteNonQuery();
                         cmd.Dispose();
